@@ -2,7 +2,8 @@
  * Finishes the browser half of an OAuth sign-in by acting as the code receiver the Google auth
  * library calls. Each instance picks a free loopback port when it is created and builds its
  * redirect address from that port. ReceiveCodeAsync then listens on that address, opens the
- * sign-in page in the default browser and waits for one redirect. It answers that redirect with a
+ * sign-in page in the default browser (through xdg-open where, as under Mono on Linux, the address
+ * can't be opened directly) and waits for one redirect. It answers that redirect with a
  * short HTML page and hands the code or the error back to the library.
  */
 using System;
@@ -52,7 +53,12 @@ public class CustomCodeReceiver : ICodeReceiver
         using (HttpListener listener = new HttpListener()) {
             listener.Prefixes.Add(RedirectUri);
             listener.Start();
-            Process.Start(url.Build().AbsoluteUri);
+            try {
+                Process.Start(url.Build().AbsoluteUri);
+            }
+            catch (System.ComponentModel.Win32Exception) {
+                Process.Start(new ProcessStartInfo("xdg-open", url.Build().AbsoluteUri) { UseShellExecute = false });
+            }
 
             // Only the first incoming request is handled. The listener stops after replying, so
             // the redirect must reach this address on that first request.

@@ -20,6 +20,7 @@ using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Http;
 using Google.Apis.Oauth2.v2;
 using Google.Apis.Oauth2.v2.Data;
+using Userinfoplus = Google.Apis.Oauth2.v2.Data.Userinfo;
 using Google.Apis.Services;
 using Google.Apis.Util.Store;
 using System.Runtime.InteropServices;
