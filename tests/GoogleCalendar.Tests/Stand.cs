@@ -93,5 +93,6 @@ sealed class Stand : IDisposable {
 
     public void Dispose() {
         if (env.TryGetValue("STUB_PID", out var pid)) Process.GetProcessById(int.Parse(pid)).Kill();
+        Directory.Delete(dir, true);
     }
 }
