@@ -3,8 +3,9 @@
  * library calls. Each instance picks a free loopback port when it is created and builds its
  * redirect address from that port. ReceiveCodeAsync then listens on that address, opens the
  * sign-in page in the default browser (through xdg-open where, as under Mono on Linux, the address
- * can't be opened directly) and waits for one redirect. It answers that redirect with a
- * short HTML page and hands the code or the error back to the library.
+ * can't be opened directly) and waits for one redirect or the cancellation. It answers that
+ * redirect with a short HTML page, of success unless it carries an error, and hands the code or
+ * the error back to the library.
  */
 using System;
 using System.Diagnostics;
@@ -61,13 +62,18 @@ public class CustomCodeReceiver : ICodeReceiver
             }
 
             // Only the first incoming request is handled. The listener stops after replying, so
-            // the redirect must reach this address on that first request.
-            HttpListenerContext context = await listener.GetContextAsync();
+            // the redirect must reach this address on that first request. A cancellation before
+            // it arrives ends the wait and closes the listener.
+            Task<HttpListenerContext> getContext = listener.GetContextAsync();
+            await Task.WhenAny(getContext, Task.Delay(Timeout.Infinite, taskCancellationToken));
+            taskCancellationToken.ThrowIfCancellationRequested();
+            HttpListenerContext context = getContext.Result;
             HttpListenerResponse response = context.Response;
             string code = context.Request.QueryString.Get("code");
             string error = context.Request.QueryString.Get("error");
 
-            string responseString = "<html><head><Title>CalendarDC</title><meta http-equiv='refresh' content='1;url=https://calendar-app.example/app/gc_success.php'></head><body>You have added Google Calendar account into CalendarDC</body></html>";
+            string responseString = string.IsNullOrEmpty(error) ? "<html><head><Title>CalendarDC</title><meta http-equiv='refresh' content='1;url=https://calendar-app.example/app/gc_success.php'></head><body>You have added Google Calendar account into CalendarDC</body></html>"
+                : "<html><head><title>CalendarDC</title></head><body>Google Calendar account was not added into CalendarDC</body></html>";
             var buffer = Encoding.UTF8.GetBytes(responseString);
             response.ContentLength64 = buffer.Length;
             var responseOutput = response.OutputStream;

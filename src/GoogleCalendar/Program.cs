@@ -108,8 +108,8 @@ namespace GoogleCalendar {
         /// </summary>
         static string result = "";
         /// <summary>
-        /// Holds the path of the temp file created by getFileStream, so that GetEvents can delete
-        /// it in its finally block.
+        /// Holds the path of the temp file created by getFileStream, so that GetEvents and
+        /// AddAccount can delete it in their finally blocks.
         /// </summary>
         static string fileName = "";
         /// <summary>
@@ -296,7 +296,7 @@ namespace GoogleCalendar {
                                     // minutes. Other spans with a day part get no duration key at
                                     // all.
                                     string[] timeSplit = Convert.ToString(end - start).Split(':');
-                                    if (timeSplit[0].Contains("1.")) {
+                                    if (timeSplit[0].StartsWith("1.")) {
                                         appendJson("duration", "-1");
                                     }
                                     else if (!timeSplit[0].Contains(".")) {
@@ -403,7 +403,7 @@ namespace GoogleCalendar {
         /// <summary>
         /// On success, prints one Base64 line of semicolon-terminated fields: the display name,
         /// primary calendar id, picture address and the new token folder name. The caller passes
-        /// that folder name back to sync_events.
+        /// that folder name back to sync_events. On failure, prints the error's message instead.
         /// </summary>
         public void AddAccount() {
             try {                
@@ -424,9 +424,10 @@ namespace GoogleCalendar {
                         credential = GoogleWebAuthorizationBroker.AuthorizeAsync(getSecrets(), Scopes, "user", cancellationToken, new FileDataStore(GoogleCredentialsPath, true), new CustomCodeReceiver()).Result;
                     }
                     catch (Exception ex) {
-                        // On failure or timeout the new folder is removed and credential stays
-                        // null, so the method returns without output. The exception is if this
-                        // delete itself throws; then the outer catch prints its message.
+                        // On failure or timeout the error's message is printed, the new folder is
+                        // removed and credential stays null, so the method returns. Should this
+                        // delete itself throw, the outer catch prints its message too.
+                        output(ex.Message);
                         Directory.Delete(GoogleCredentialsPath);
                     }
                 }
@@ -460,6 +461,8 @@ namespace GoogleCalendar {
                 output(Base64Encode(result));
             } catch(Exception e) {
                 output(e.Message);
+            } finally {
+                File.Delete(fileName);
             }
         }
 

@@ -20,10 +20,14 @@ public class JobTests {
     }
 
     [Fact]
-    public void AddAccount_WhenTheUserRefuses_PrintsNothingAndRemovesTheFolder() {
+    public void AddAccount_WhenTheUserRefusesOrClosesTheBrowser_PrintsWhyAndRemovesTheFolder() {
         using var stand = new Stand(Calendar(Primary, Primary), consent: false);
-        Assert.Empty(stand.Run("add_account"));
-        Assert.Empty(Directory.GetDirectories(Path.Combine(stand.AppFolder, "Synchronize/google")));
+        string folders = Path.Combine(stand.AppFolder, "Synchronize/google");
+        Assert.Contains("access_denied", Assert.Single(stand.Run("add_account")));
+        Assert.Empty(Directory.GetDirectories(folders));
+        stand.CloseBrowser();
+        Assert.Contains("canceled", Assert.Single(stand.Run("add_account")));
+        Assert.Empty(Directory.GetDirectories(folders));
     }
 
     [Fact]

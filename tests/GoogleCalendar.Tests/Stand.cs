@@ -40,6 +40,13 @@ sealed class Stand : IDisposable {
         Directory.CreateDirectory(Path.Combine(AppFolder, "log"));
     }
 
+    /// <summary>From now on the browser opens nothing, as when the user closes it before signing in.</summary>
+    public void CloseBrowser() {
+        File.WriteAllText(Path.Combine(dir, "xdg-open"), "#!/bin/sh\n");
+        File.SetUnixFileMode(Path.Combine(dir, "xdg-open"), UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        env["PATH"] = dir + ":" + env["PATH"];
+    }
+
     public static string Calendar(string id, string summary, params string[] events) =>
         $$"""{"id": "{{id}}", "summary": "{{summary}}", "events": [{{string.Join(",", events)}}]}""";
 
@@ -83,9 +90,9 @@ sealed class Stand : IDisposable {
         foreach (string arg in args) start.ArgumentList.Add(arg);
         foreach (var (name, value) in env ?? new()) start.Environment[name] = value;
         using var process = Process.Start(start);
-        string output = process.StandardOutput.ReadToEnd();
+        var output = process.StandardOutput.ReadToEndAsync();
         if (!process.WaitForExit(120_000)) process.Kill(true);
-        return output;
+        return output.Result;
     }
 
     static string FindRoot(string from) =>
