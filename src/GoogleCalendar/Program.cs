@@ -20,7 +20,6 @@ using Google.Apis.Calendar.v3.Data;
 using Google.Apis.Http;
 using Google.Apis.Oauth2.v2;
 using Google.Apis.Oauth2.v2.Data;
-using Userinfoplus = Google.Apis.Oauth2.v2.Data.Userinfo;
 using Google.Apis.Services;
 using Google.Apis.Util.Store;
 using System.Runtime.InteropServices;
@@ -440,7 +439,7 @@ namespace GoogleCalendar {
                     ApplicationName = AppCallName
                 });
 
-                Userinfoplus g = service.Userinfo.Get().Execute();
+                Userinfo userInfo = service.Userinfo.Get().Execute();
                 var cservice = new CalendarService(new BaseClientService.Initializer() {
                     HttpClientInitializer = credential,
                     ApplicationName = AppCallName
@@ -454,9 +453,9 @@ namespace GoogleCalendar {
                         primaryCalendarId = calendar.Id;
                     }
                 }
-                append(g.Name);
+                append(userInfo.Name);
                 append(primaryCalendarId);
-                append(g.Picture);
+                append(userInfo.Picture);
                 append(randomStr);
                 output(Base64Encode(result));
             } catch(Exception e) {
