@@ -391,13 +391,12 @@ namespace GoogleCalendar {
 
             // Each argument is reversed and then Base64-decoded with the default ANSI code page. A
             // value must therefore be supplied already Base64-encoded and reversed.
-            string strPA = Base64Decode(Reverse(encodedClientId));
-            string strSKA = Base64Decode(Reverse(encodedClientSecret));
-            ClientSecrets secrets = new ClientSecrets() {
-                ClientId = strPA,
-                ClientSecret = strSKA
+            string clientId = Base64Decode(Reverse(encodedClientId));
+            string clientSecret = Base64Decode(Reverse(encodedClientSecret));
+            return new ClientSecrets() {
+                ClientId = clientId,
+                ClientSecret = clientSecret
             };
-            return secrets;
         }
         /// <summary>
         /// On success, prints one Base64 line of semicolon-terminated fields: the display name,
