@@ -177,7 +177,7 @@ namespace GoogleCalendar {
                 });
                 var calendars = cservice.CalendarList.List().Execute().Items;
                 string primaryCalendarId = "";
-                List<string> calendarExclude = new List<string>();
+                List<string> calendarInclude = new List<string>();
                 foreach (var calendar in calendars) {
                     string calendarId = calendar.Id;
                     // A calendar whose summary equals its own id is taken as the primary one. If
@@ -189,7 +189,7 @@ namespace GoogleCalendar {
                     // its id ends with the holiday suffix or its lowercased summary contains one
                     // of the three phrases.
                     if (!calendarId.EndsWith("#holiday@group.v.calendar.google.com") && !calendar.Summary.ToLower().Contains("lịch việt") && !calendar.Summary.ToLower().Contains("lịch âm") && !calendar.Summary.ToLower().Contains("lịch am")) {
-                        calendarExclude.Add(calendarId);
+                        calendarInclude.Add(calendarId);
                     }                    
                 }
 
@@ -198,9 +198,9 @@ namespace GoogleCalendar {
                 // page.
                 string nextPageToken = "";
 
-                for (int j = 0; j < calendarExclude.Count; j++) {
+                for (int j = 0; j < calendarInclude.Count; j++) {
 
-                    EventsResource.ListRequest request = cservice.Events.List(calendarExclude[j]);
+                    EventsResource.ListRequest request = cservice.Events.List(calendarInclude[j]);
                     request.ShowDeleted = false;
                     request.MaxResults = 500;
                     do {
