@@ -42,8 +42,7 @@ namespace GoogleCalendar {
         /// </summary>
         public static string getLogFile() {
             string strToday = DateTime.Today.ToString("yyyyMMdd");
-            string file = "dc_" + strToday + ".log";
-            return file;
+            return "dc_" + strToday + ".log";
         }
 
         /// <summary>
@@ -211,8 +210,6 @@ namespace GoogleCalendar {
 
                             foreach (var eventItem in events.Items) {
                                 try {
-                                    var reminders = eventItem.Reminders;
-                                    string id = eventItem.ICalUID;
                                     string summary = eventItem.Summary;
                                     string description = eventItem.Description;
                                     var organizer = eventItem.Organizer;
@@ -384,8 +381,7 @@ namespace GoogleCalendar {
             using (StreamWriter streamWriter = System.IO.File.CreateText(fileName)) {
                 streamWriter.WriteLine(DateTime.Now.ToString() + ": " + randomStr);
             }
-            FileStream fileStream = new FileStream(fileName, FileMode.Open, FileAccess.Read);
-            return fileStream;
+            return new FileStream(fileName, FileMode.Open, FileAccess.Read);
         }
         private ClientSecrets getSecrets() {
 
@@ -535,8 +531,7 @@ namespace GoogleCalendar {
         /// the text does not match. GetEvents catches that exception per event.
         /// </summary>
         public static DateTime ToDate(string value, string strFormat) {
-            DateTime result = DateTime.ParseExact(value, strFormat, CultureInfo.InvariantCulture);
-            return result;
+            return DateTime.ParseExact(value, strFormat, CultureInfo.InvariantCulture);
         }
     }
 }
