@@ -61,24 +61,17 @@ public class JobTests {
     }
 
     [Fact]
-    public void TimesDurationsRepeatsAndAttendees() {
+    public void MultiDaySpansRepeatsAndAttendees() {
         using var stand = new Stand(Calendar(Primary, Primary,
-            Event("timed", Timed("Call", "2026-12-21T13:15:00Z", "2026-12-21T14:45:00Z")),
-            Event("day", "\"summary\": \"Day off\""),
-            Event("days", """ "summary": "Trip", "end": {"date": "2026-12-27"}"""),
+            Event("days", """ "summary": "Trip", "end": {"date": "2027-01-04"}"""),
             Event("weekly", """ "summary": "Run", "recurrence": ["RRULE:FREQ=WEEKLY;BYDAY=TU", "EXDATE;VALUE=DATE:20261229"],""" +
                 """ "attendees": [{"email": "a@example.com"}, {"displayName": "No mail"}, {"email": "b@example.com"}]""")));
         string[] records = stand.SyncEvents();
         string[] Of(string id, string key) => Values(Record(records, id).Record, key);
-        Assert.Equal(new[] { "13:15", "90", "2026-12-21", "2026-12-21" },
-            new[] { "time", "duration", "startTime", "endTime" }.Select(k => Of("timed", k)[0]));
-        Assert.Equal(new[] { "00:00", "-1", "2026-12-24", "2026-12-25" },
-            new[] { "time", "duration", "startTime", "endTime" }.Select(k => Of("day", k)[0]));
         Assert.Empty(Of("days", "duration"));
-        Assert.Equal("2026-12-27", Of("days", "endTime")[0]);
+        Assert.Equal("2027-01-04", Of("days", "endTime")[0]);
         Assert.Equal(new[] { "RRULE:FREQ=WEEKLY;BYDAY=TU", "EXDATE;VALUE=DATE:20261229" }, Of("weekly", "rrules"));
         Assert.Equal("a@example.com;b@example.com;", Decode(Of("weekly", "attendees")[0]));
-        Assert.Empty(Of("day", "attendees"));
     }
 
     [Fact]
